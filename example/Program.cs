@@ -21,6 +21,9 @@ namespace Example
             var key = args.Length > 0 && Enum.TryParse(args[0], out KeyCode named) ? named : KeyCode.F8;
             var players = Load(2);
             Frames(1);
+            CustomCard.Cards[0].GetComponent<CustomCard>().OnAddCard(players[0]);
+            var effect = players[0].GetComponent<CardEffect>();
+            Shoot(effect);
             Input.Press(key);
             Show();
             foreach (var rule in new[] { "Eventos aleatorios", "Cazar al campeon", "Plataformas moviles", "Premios absurdos" }) Click(rule);
@@ -29,14 +32,9 @@ namespace Example
             Click("Cerrar");
 
             GameModeManager.TriggerHook("GameStart");
-            CustomCard.Cards[0].GetComponent<CustomCard>().OnAddCard(players[0]);
             GameModeManager.TriggerHook("RoundStart");
             Frames(30);
-            var egg = Projectile();
-            var effect = players[0].GetComponent<CardEffect>();
-            effect.OnShoot(egg);
-            Console.WriteLine("Disparo: escala " + egg.transform.localScale + ", sprite " + egg.GetComponent<SpriteRenderer>().sprite.name + ", giro " + egg.GetComponent<Rigidbody2D>().angularVelocity.ToString("0"));
-            effect.OnBulletHit(egg, new HitInfo());
+            effect.OnBulletHit(Shoot(effect), new HitInfo());
             Console.WriteLine("Yema: " + GameObject.FindObjectsOfType<ParticleSystem>().Sum(p => p.particleCount) + " particulas");
             players[1].data.dead = true;
             GameModeManager.TriggerHook("PointEnd");
@@ -67,12 +65,15 @@ namespace Example
             return PlayerManager.instance.players;
         }
 
-        /// <summary>A bullet as the game's gun fires it: a sprite and a rigid body.</summary>
-        public static GameObject Projectile()
+        /// <summary>A bullet as the game's gun fires it, a sprite and a rigid body, handed to the player's card effect.</summary>
+        public static GameObject Shoot(CardEffect effect)
         {
             var bullet = new GameObject("Bullet");
             bullet.AddComponent<SpriteRenderer>();
             bullet.AddComponent<Rigidbody2D>();
+            effect.OnShoot(bullet);
+            var sprite = bullet.GetComponent<SpriteRenderer>().sprite;
+            Console.WriteLine("Disparo: escala " + bullet.transform.localScale + ", sprite " + sprite.name + " " + sprite.rect.width + "x" + sprite.rect.height + " a " + sprite.pixelsPerUnit + " px/u, giro " + bullet.GetComponent<Rigidbody2D>().angularVelocity.ToString("0"));
             return bullet;
         }
 

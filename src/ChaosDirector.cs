@@ -83,7 +83,7 @@ namespace HuevitoRey
         private bool _selfTestRequested;
         private bool _selfTestStarted;
 
-        public static float ProjectileScaleMultiplier { get; private set; }
+        public static float ProjectileScaleMultiplier { get; private set; } = 1f;
 
         public static void Create(ManualLogSource log, BaseUnityPlugin plugin)
         {
