@@ -82,11 +82,11 @@ namespace Example
             for (var i = 0; i < count; i++) Engine.Frame(seconds);
         }
 
-        /// <summary>Clicks a control by its text; the click lands in the next frame.</summary>
+        /// <summary>Clicks a control by its text: the click lands in the next frame, and the one after shows what it did.</summary>
         public static void Click(string text, int nth = 0)
         {
             GUI.Click(text, nth);
-            Frames(1);
+            Frames(2);
         }
 
         public static void Show()
