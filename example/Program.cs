@@ -26,12 +26,13 @@ namespace Example
             Shoot(effect);
             Input.Press(key);
             Show();
+            Click("Cerrar");
+            GameModeManager.TriggerHook("GameStart");
+            Show();
             foreach (var rule in new[] { "Eventos aleatorios", "Cazar al campeon", "Plataformas moviles", "Premios absurdos" }) Click(rule);
             Click("Aplicar y sincronizar");
             Show();
             Click("Cerrar");
-
-            GameModeManager.TriggerHook("GameStart");
             GameModeManager.TriggerHook("RoundStart");
             Frames(30);
             effect.OnBulletHit(Shoot(effect), new HitInfo());

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Example;
-using ModsPlus;
 using UnboundLib.Cards;
 using UnityEngine;
 using Xunit;
@@ -31,9 +30,7 @@ namespace HuevitoRey.Tests
         [Fact]
         public void ShotIsAPaintedSpinningEggThatBurstsIntoYolk()
         {
-            var player = game.Players[2];
-            if (player.GetComponent<CardEffect>() == null) CustomCard.Cards[0].GetComponent<CustomCard>().OnAddCard(player);
-            var effect = Assert.IsType<HuevitoReyEffect>(player.GetComponent<CardEffect>());
+            var effect = Assert.IsType<HuevitoReyEffect>(game.Effect);
 
             var egg = Program.Shoot(effect);
             var sprite = egg.GetComponent<SpriteRenderer>().sprite;

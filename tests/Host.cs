@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Example;
+using ModsPlus;
+using UnboundLib.Cards;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
@@ -23,6 +25,16 @@ namespace HuevitoRey.Tests
         }
 
         public List<Player> Players { get; }
+
+        /// <summary>The card's effect on player 3, who takes the card the first time.</summary>
+        public CardEffect Effect
+        {
+            get
+            {
+                if (Players[2].GetComponent<CardEffect>() == null) CustomCard.Cards[0].GetComponent<CustomCard>().OnAddCard(Players[2]);
+                return Players[2].GetComponent<CardEffect>();
+            }
+        }
 
         public static string Screen => string.Join("\n", GUI.Drawn);
 
