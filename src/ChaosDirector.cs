@@ -725,6 +725,9 @@ namespace HuevitoRey
                 return;
             }
 
+            // A round applied again (the host's event, the round start, each snapshot) starts from
+            // the pre-round appearance, so its scaling never compounds.
+            ResetRoundVisuals();
             // Reset first so rounds without a projectile event or rule leave the multiplier at 1.
             ProjectileScaleMultiplier = 1f;
 
