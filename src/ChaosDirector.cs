@@ -213,6 +213,10 @@ namespace HuevitoRey
 
         private string RunSelfTestNow()
         {
+            // The match's own config and round are put back afterwards, so the test leaves no rules
+            // active.
+            MatchConfig matchConfig = _config;
+            RoundState matchRound = _roundState;
             try
             {
                 // Every modifier is enabled at top intensity so each code path runs at least once.
@@ -228,6 +232,7 @@ namespace HuevitoRey
                 return string.Empty;
             }
             catch (Exception error) { DestroyCompatibleAnchors(); return error.ToString(); }
+            finally { _config = matchConfig; _roundState = matchRound; }
         }
 
         private void OnGUI()

@@ -25,5 +25,25 @@ namespace HuevitoRey.Tests
             Assert.Contains("Selector F8 abierto.", output);
             Assert.Contains("Intensidad: 3", output);
         }
+
+        [Fact]
+        public void TheFlagFileRunsTheSelfTestWhichLeavesNoRulesBehind()
+        {
+            var folder = Game.NewFolder();
+            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "huevito-self-test.flag"), string.Empty);
+            var output = Game.RunExample(folder);
+            Assert.Contains("[Info   :Huevito Rey] SELFTEST PASS: diez modificadores ejecutados y restaurados en la copia aislada.", output);
+            Assert.Contains("| Elige las modificaciones con F8 antes de seguir. |", output);
+            Assert.DoesNotContain("SELFTEST", Game.RunExample(Game.NewFolder()));
+        }
+
+        [Fact]
+        public void TheOtherPluginsSetFontIsSkipped()
+        {
+            var effect = new UnityEngine.GameObject("Cyber card").AddComponent<CardsPlusPlugin.Cards.Cyberpunk.CyberCardEffect>();
+            effect.SetFont();
+            Assert.Equal("default", effect.font);
+            Assert.Contains(ManualLogSource.Lines, l => l.Contains("] Compatibilidad: se evita el SetFont incompatible de CardsPlus Cyberpunk;"));
+        }
     }
 }
