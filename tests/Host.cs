@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using BepInEx.Logging;
 using Example;
 using ModsPlus;
 using UnboundLib.Cards;
+using UnboundLib.GameModes;
 using Photon.Pun;
 using UnityEngine;
 using Xunit;
@@ -36,7 +38,18 @@ namespace HuevitoRey.Tests
             }
         }
 
-        public static string Screen => string.Join("\n", GUI.Drawn);
+        /// <summary>Starts a round and returns its description from the banner "Round N: ...".</summary>
+        public static string StartRound()
+        {
+            GameModeManager.TriggerHook("RoundStart");
+            return ManualLogSource.Lines.Last(l => l.Contains("] Round ")).Split(": ", 2)[1];
+        }
+
+        public void EndGame()
+        {
+            foreach (var player in Players) player.data.dead = false;
+            GameModeManager.TriggerHook("GameEnd");
+        }
 
         public static void AsHost() { PhotonNetwork.IsConnected = PhotonNetwork.InRoom = PhotonNetwork.IsMasterClient = false; }
 

@@ -24,18 +24,18 @@ namespace HuevitoRey.Tests
         [Fact]
         public void TheKitIsPlacedFromTheCameraAndGoesAtGameEnd()
         {
-            MatchTests.EndGame(game.Players);
+            game.EndGame();
             Camera.main.transform.position = new Vector3(2f, 1f, -10f);
             Camera.main.orthographicSize = 8f;
             Game.Apply(1, 4, false, "Plataformas moviles", "Objetos destructibles", "Portales inestables");
-            MatchTests.StartRound();
+            Game.StartRound();
             Camera.main.transform.position = Vector3.zero;
             Near(2f, 1f - 4.64f, Anchor("HuevitoPlatform_Compat").transform.position);
             Near(2f, 1f + 2.8f, Anchor("HuevitoBreakable_Compat").transform.position);
             Near(2f - 10.8f, 1f, Anchor("HuevitoPortal_A_Compat").transform.position);
             Near(2f + 10.8f, 1f, Anchor("HuevitoPortal_B_Compat").transform.position);
 
-            MatchTests.EndGame(game.Players);
+            game.EndGame();
             Assert.DoesNotContain(GameObject.FindObjectsOfType<GameObject>(), o => o.name == "HuevitoCompatibleArena");
         }
 
@@ -51,7 +51,7 @@ namespace HuevitoRey.Tests
         public void PlatformsMoveAroundTheirOriginDuringTheRound()
         {
             Game.Apply(1, 4, false, "Plataformas moviles");
-            MatchTests.StartRound();
+            Game.StartRound();
             var platform = Anchor("HuevitoPlatform_Compat");
             var origin = platform.transform.position;
             for (var frame = 0; frame < 40; frame++)
@@ -63,14 +63,14 @@ namespace HuevitoRey.Tests
             Assert.NotEqual(origin, platform.transform.position);
             GameModeManager.TriggerHook("RoundEnd");
             Assert.Equal(origin, platform.transform.position);
-            MatchTests.EndGame(game.Players);
+            game.EndGame();
         }
 
         [Fact]
         public void TheDrawnBreakableIsHiddenATouchedOneBreaksAndRoundEndBringsThemBack()
         {
             Game.Apply(1, 4, false, "Objetos destructibles");
-            MatchTests.StartRound();
+            Game.StartRound();
             var breakable = Anchor("HuevitoBreakable_Compat");
             Assert.False(breakable.activeSelf);
             GameModeManager.TriggerHook("RoundEnd");
@@ -78,17 +78,17 @@ namespace HuevitoRey.Tests
 
             breakable.SendMessage("OnCollisionEnter2D", new Collision2D());
             Assert.False(breakable.activeSelf);
-            MatchTests.StartRound();
+            Game.StartRound();
             GameModeManager.TriggerHook("RoundEnd");
             Assert.True(breakable.activeSelf);
-            MatchTests.EndGame(game.Players);
+            game.EndGame();
         }
 
         [Fact]
         public void PortalsSendAPlayerAcrossAndNotBackForAWhile()
         {
             Game.Apply(1, 4, false, "Portales inestables");
-            MatchTests.StartRound();
+            Game.StartRound();
             var (a, b, player) = (Anchor("HuevitoPortal_A_Compat").transform.position, Anchor("HuevitoPortal_B_Compat").transform.position, game.Players[0]);
             player.transform.position = a + new Vector3(0.3f, -0.8f, 0f);
             Program.Frames(1);
@@ -99,7 +99,7 @@ namespace HuevitoRey.Tests
             Near(a.x, a.y + 0.6f, player.transform.position);
 
             player.transform.position = Vector3.zero;
-            MatchTests.EndGame(game.Players);
+            game.EndGame();
         }
 
         [Fact]
@@ -109,7 +109,7 @@ namespace HuevitoRey.Tests
             foreach (var (size, smallest) in new[] { (8f, 4.96f), (4f, 2.6f) })
             {
                 Camera.main.orthographicSize = size;
-                MatchTests.StartRound();
+                Game.StartRound();
                 Program.Frames(160);
                 Assert.Equal((size + smallest) / 2f, Camera.main.orthographicSize, 1);
                 Program.Frames(200);
@@ -118,7 +118,7 @@ namespace HuevitoRey.Tests
                 Assert.Equal(size, Camera.main.orthographicSize);
             }
             Camera.main.orthographicSize = 8f;
-            MatchTests.EndGame(game.Players);
+            game.EndGame();
         }
     }
 }

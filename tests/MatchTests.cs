@@ -17,19 +17,6 @@ namespace HuevitoRey.Tests
         private readonly Game game;
         public MatchTests(Game game) { this.game = game; }
 
-        /// <summary>Starts a round and returns its description from the banner "Round N: ...".</summary>
-        public static string StartRound()
-        {
-            GameModeManager.TriggerHook("RoundStart");
-            return ManualLogSource.Lines.Last(l => l.Contains("] Round ")).Split(": ", 2)[1];
-        }
-
-        public static void EndGame(List<Player> players)
-        {
-            foreach (var player in players) player.data.dead = false;
-            GameModeManager.TriggerHook("GameEnd");
-        }
-
         private static string LastLog => ManualLogSource.Lines.Last();
         private static Color BodyColor(Player player) => player.gameObject.GetComponentsInChildren<SpriteRenderer>(true)[0].color;
 
@@ -50,11 +37,11 @@ namespace HuevitoRey.Tests
             var scale = new Dictionary<string, float> { ["giant_players"] = 1.35f, ["tiny_players"] = 0.72f, ["tiny_heroes"] = 0.78f, ["giant_heroes"] = 1.25f };
             var eggs = new Dictionary<string, float> { ["egg_storm"] = 1.8f, ["no_egg_escape"] = 1.5f };
             Game.Apply(1, 4, false, "Eventos aleatorios", "Regla del round");
-            EndGame(game.Players);
+            game.EndGame();
             var seen = new HashSet<string>();
             for (var round = 1; round <= 12; round++)
             {
-                var ids = StartRound().Split(' ');
+                var ids = Game.StartRound().Split(' ');
                 var (randomEvent, rule) = (ids[0], ids[1]);
                 seen.UnionWith(ids);
                 float Replaced(Dictionary<string, float> factors) => factors.TryGetValue(rule, out var f) || factors.TryGetValue(randomEvent, out f) ? f : 1f;
@@ -75,19 +62,19 @@ namespace HuevitoRey.Tests
         public void ChampionRivalsAndPunishmentMarkTheirPlayers()
         {
             Game.Apply(1, 4, false, "Ruleta de castigos", "Cazar al campeon", "Rivalidades");
-            EndGame(game.Players);
-            var first = StartRound();
+            game.EndGame();
+            var first = Game.StartRound();
             CheckMarks(first);
             game.Players[0].data.dead = game.Players[2].data.dead = true;
             GameModeManager.TriggerHook("PointEnd");
             GameModeManager.TriggerHook("RoundEnd");
             Assert.All(game.Players, p => Assert.Equal(Color.white, BodyColor(p)));
 
-            var second = StartRound();
+            var second = Game.StartRound();
             Assert.DoesNotContain("campeon", first);
             Assert.StartsWith("campeon 2 ", second);
             CheckMarks(second);
-            EndGame(game.Players);
+            game.EndGame();
         }
 
         /// <summary>Gold and x1.12 for the champion, purple and cyan for the rivals, red and x0.78 for the punished.</summary>
@@ -113,12 +100,12 @@ namespace HuevitoRey.Tests
         public void APointGoesToALoneSurvivorOnceARoundAndGameEndStartsAfresh()
         {
             Game.Apply(1, 4, false, "Premios absurdos");
-            EndGame(game.Players);
-            StartRound();
+            game.EndGame();
+            Game.StartRound();
             GameModeManager.TriggerHook("RoundEnd");
             Assert.EndsWith("] Premio absurdo: todos ganaron moralmente.", LastLog);
 
-            Assert.Equal("sin modificador especial", StartRound());
+            Assert.Equal("sin modificador especial", Game.StartRound());
             var logged = ManualLogSource.Lines.Count;
             GameModeManager.TriggerHook("PointEnd");
             Assert.Equal(logged, ManualLogSource.Lines.Count);
@@ -130,8 +117,8 @@ namespace HuevitoRey.Tests
             GameModeManager.TriggerHook("RoundEnd");
             Assert.EndsWith("] Trofeo al ultimo que miro la pantalla: jugador 1.", LastLog);
 
-            EndGame(game.Players);
-            StartRound();
+            game.EndGame();
+            Game.StartRound();
             Assert.EndsWith("] Round 1: sin modificador especial", ManualLogSource.Lines.Last(l => l.Contains("] Round ")));
             GameModeManager.TriggerHook("RoundEnd");
             Assert.EndsWith("] Premio absurdo: todos ganaron moralmente.", LastLog);
@@ -141,28 +128,28 @@ namespace HuevitoRey.Tests
         public void TheSameConfigGivesTheSameRounds()
         {
             Game.Apply(3, 10, false, "Eventos aleatorios", "Ruleta de castigos", "Rivalidades", "Regla del round");
-            EndGame(game.Players);
-            var rounds = new[] { StartRound(), StartRound(), StartRound() };
-            EndGame(game.Players);
-            Assert.Equal(rounds, new[] { StartRound(), StartRound(), StartRound() });
-            EndGame(game.Players);
+            game.EndGame();
+            var rounds = new[] { Game.StartRound(), Game.StartRound(), Game.StartRound() };
+            game.EndGame();
+            Assert.Equal(rounds, new[] { Game.StartRound(), Game.StartRound(), Game.StartRound() });
+            game.EndGame();
         }
 
         [Fact]
         public void VotesPickTheNextRuleWithATieGoingToTheRuleListedFirst()
         {
             Game.Apply(1, 4, true, "Regla del round");
-            EndGame(game.Players);
+            game.EndGame();
             Game.OpenMenu();
             Assert.Contains("[Huevitos]", GUI.Drawn);
             Program.Click("Gigantes");
             NetworkingManager.Deliver("HuevitoRey_Vote", 7, "heavy_gravity");
-            Assert.Equal("heavy_gravity", StartRound());
+            Assert.Equal("heavy_gravity", Game.StartRound());
 
             NetworkingManager.Deliver("HuevitoRey_Vote", 8, "no_egg_escape");
-            Assert.Equal("no_egg_escape", StartRound());
+            Assert.Equal("no_egg_escape", Game.StartRound());
             Program.Click("Cerrar");
-            EndGame(game.Players);
+            game.EndGame();
         }
     }
 }

@@ -28,7 +28,7 @@ namespace HuevitoRey.Tests
             {
                 Game.Apply(2, 4, false, "Eventos aleatorios", "Rivalidades", "Premios absurdos");
                 Assert.Equal(new object[] { 2600, "random_events|rivalries|absurd_awards", 2, 4, false, 0, "none", "none", -1, -1, -1, -1, -1 }, LastSent("HuevitoRey_Snapshot").Take(13));
-                var description = MatchTests.StartRound();
+                var description = Game.StartRound();
                 var round = LastSent("HuevitoRey_Round");
                 game.Players[1].data.dead = game.Players[2].data.dead = true;
                 GameModeManager.TriggerHook("PointEnd");
@@ -41,7 +41,7 @@ namespace HuevitoRey.Tests
                 NetworkingManager.Deliver("HuevitoRey_RequestSnapshot");
                 Assert.Equal(sent + 2, CountSent("HuevitoRey_Snapshot"));
 
-                MatchTests.EndGame(game.Players);
+                game.EndGame();
                 Game.Apply(1, 4, false, "Ruleta de castigos");
                 Game.AsClient();
                 var active = snapshot.ToArray();
@@ -61,7 +61,7 @@ namespace HuevitoRey.Tests
             finally
             {
                 Game.AsHost();
-                MatchTests.EndGame(game.Players);
+                game.EndGame();
             }
         }
 
@@ -71,7 +71,7 @@ namespace HuevitoRey.Tests
             Game.AsClient();
             try
             {
-                MatchTests.EndGame(game.Players);
+                game.EndGame();
                 var round = new object[] { 1, "giant_players", "none", -1, -1, -1, -1, -1 };
                 var config = new object[] { 2600, "random_events", 1, 4, false };
                 NetworkingManager.Deliver("HuevitoRey_Config", config);
@@ -85,7 +85,7 @@ namespace HuevitoRey.Tests
             finally
             {
                 Game.AsHost();
-                MatchTests.EndGame(game.Players);
+                game.EndGame();
             }
         }
 
@@ -95,8 +95,8 @@ namespace HuevitoRey.Tests
             AsRoomHost();
             Game.Apply(3, 4, true, "Eventos aleatorios", "Ruleta de castigos", "Rivalidades", "Regla del round");
             var config = LastSent("HuevitoRey_Snapshot").Take(5).ToArray();
-            var hostRound = MatchTests.StartRound();
-            MatchTests.EndGame(game.Players);
+            var hostRound = Game.StartRound();
+            game.EndGame();
             Game.AsClient();
             PhotonNetwork.LocalPlayer = new Photon.Realtime.Player(4);
             try
@@ -125,7 +125,7 @@ namespace HuevitoRey.Tests
             {
                 PhotonNetwork.LocalPlayer = null;
                 Game.AsHost();
-                MatchTests.EndGame(game.Players);
+                game.EndGame();
             }
         }
     }

@@ -46,7 +46,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
 
-        public GameObject(string name = "New Game Object")
+        public GameObject(string name)
         {
             this.name = name;
             transform = AddComponent<Transform>();
@@ -143,7 +143,7 @@ namespace UnityEngine
         private static readonly List<(IEnumerator routine, MonoBehaviour owner)> routines = new List<(IEnumerator, MonoBehaviour)>();
 
         /// <summary>Runs a coroutine up to its first yield, then resumes it from the frame loop.</summary>
-        public static void Run(IEnumerator routine, MonoBehaviour owner = null)
+        internal static void Run(IEnumerator routine, MonoBehaviour owner = null)
         {
             if (routine.MoveNext()) routines.Add((routine, owner));
         }

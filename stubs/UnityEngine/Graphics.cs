@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 }
     public enum FilterMode { Point, Bilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp }
 
     public sealed class SpriteRenderer : Component
     {
@@ -17,12 +17,11 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit };
+            new Sprite { rect = rect, pixelsPerUnit = pixelsPerUnit };
     }
 
     public sealed class Texture2D : Object

@@ -14,10 +14,10 @@ namespace UnityEngine
         public float angularVelocity { get; set; }
     }
 
-    public class Collider2D : Component
+    public abstract class Collider2D : Component
     {
         public bool isTrigger { get; set; }
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public abstract Bounds bounds { get; }
     }
 
     public sealed class BoxCollider2D : Collider2D
@@ -37,7 +37,7 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width => 1920;
+        public static int height => 1080;
     }
 }
