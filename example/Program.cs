@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using HuevitoRey;
 using ModsPlus;
 using UnboundLib.Cards;

@@ -6,9 +6,9 @@ using System.Linq;
 using BepInEx.Logging;
 using Example;
 using ModsPlus;
+using Photon.Pun;
 using UnboundLib.Cards;
 using UnboundLib.GameModes;
-using Photon.Pun;
 using UnityEngine;
 using Xunit;
 

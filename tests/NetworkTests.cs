@@ -38,8 +38,10 @@ namespace HuevitoRey.Tests
                 Assert.Equal(new object[] { "Medalla al campeon sospechoso: jugador 1.", "0:1", false }, snapshot.Skip(13));
                 var sent = CountSent("HuevitoRey_Snapshot");
                 Program.Frames(51);
+                Assert.True(CountSent("HuevitoRey_Snapshot") > sent, "a snapshot every 5 s");
+                sent = CountSent("HuevitoRey_Snapshot");
                 NetworkingManager.Deliver("HuevitoRey_RequestSnapshot");
-                Assert.Equal(sent + 2, CountSent("HuevitoRey_Snapshot"));
+                Assert.Equal(sent + 1, CountSent("HuevitoRey_Snapshot"));
 
                 game.EndGame();
                 Game.Apply(1, 4, false, "Ruleta de castigos");
