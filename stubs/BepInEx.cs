@@ -62,7 +62,7 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T>
     {
         internal ConfigEntry(T value) { Value = value; }
-        public T Value { get; set; }
+        public T Value { get; }
     }
 
     /// <summary>A .cfg file of [Section] headers, '## description' lines and 'Key = Value' lines.</summary>

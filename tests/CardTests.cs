@@ -20,6 +20,7 @@ namespace HuevitoRey.Tests
             var card = Assert.Single(CustomCard.Cards);
             var gun = card.GetComponent<Gun>();
             Assert.Equal(("Huevito rey", "Huevito Rey", CardInfo.Rarity.Rare, CardThemeColor.CardThemeColorType.FirepowerYellow), (card.cardName, card.modName, card.rarity, card.colorTheme));
+            Assert.StartsWith("Tus disparos son huevos enormes.", card.cardDescription);
             Assert.Equal((999f, 3f, 0.85f, false), (gun.damage, gun.knockback, gun.projectileSpeed, card.allowMultiple));
             Assert.Equal("HuevitoReyCardArt", card.cardArt.name);
             Assert.False(card.cardArt.activeSelf);
