@@ -231,7 +231,7 @@ namespace HuevitoRey
                 ResetRoundVisuals(); DestroyCompatibleAnchors();
                 return string.Empty;
             }
-            catch (Exception error) { DestroyCompatibleAnchors(); return error.ToString(); }
+            catch (Exception error) { ResetRoundVisuals(); DestroyCompatibleAnchors(); return error.ToString(); }
             finally { _config = matchConfig; _roundState = matchRound; }
         }
 
@@ -594,6 +594,9 @@ namespace HuevitoRey
                 ResetRoundVisuals();
                 EnsureCompatibleAnchors();
                 _roundStartedAt = Time.time;
+                // The last round's state no longer counts: the host builds the new one, clients wait
+                // for it.
+                _roundState.Ready = false;
                 if (IsHost)
                 {
                     _roundState = BuildRoundState();
@@ -1367,11 +1370,12 @@ namespace HuevitoRey
             }
             if (player.data != null && TryMember(player.data, "health", out value) && value != null)
             {
-                if (TryMember(value, "dead", out value) && value is bool)
+                object health = value;
+                if (TryMember(health, "dead", out value) && value is bool)
                 {
                     return (bool)value;
                 }
-                if (TryMember(value, "isDead", out value) && value is bool)
+                if (TryMember(health, "isDead", out value) && value is bool)
                 {
                     return (bool)value;
                 }

@@ -68,7 +68,7 @@ namespace HuevitoRey.Tests
         }
 
         [Fact]
-        public void AClientGivenTheSameRoundThreeTimesAppliesItOnce()
+        public void AClientAppliesEachOfTheHostsRoundsOnce()
         {
             Game.AsClient();
             try
@@ -77,12 +77,19 @@ namespace HuevitoRey.Tests
                 var round = new object[] { 1, "giant_players", "none", -1, -1, -1, -1, -1 };
                 var config = new object[] { 2600, "random_events", 1, 4, false };
                 NetworkingManager.Deliver("HuevitoRey_Config", config);
-                NetworkingManager.Deliver("HuevitoRey_Round", round);
                 GameModeManager.TriggerHook("RoundStart");
+                NetworkingManager.Deliver("HuevitoRey_Round", round);
+                Program.Frames(1);
                 NetworkingManager.Deliver("HuevitoRey_Snapshot", config.Concat(round).Concat(new object[] { "", "", true }).ToArray());
                 Assert.All(game.Players, p => Assert.Equal(1.35f, p.transform.localScale.x, 4));
                 GameModeManager.TriggerHook("RoundEnd");
                 Assert.All(game.Players, p => Assert.Equal(Vector3.one, p.transform.localScale));
+                GameModeManager.TriggerHook("RoundStart");
+                Program.Frames(1);
+                Assert.All(game.Players, p => Assert.Equal(Vector3.one, p.transform.localScale));
+                NetworkingManager.Deliver("HuevitoRey_Round", 2, "tiny_players", "none", -1, -1, -1, -1, -1);
+                Program.Frames(1);
+                Assert.All(game.Players, p => Assert.Equal(0.72f, p.transform.localScale.x, 4));
             }
             finally
             {
