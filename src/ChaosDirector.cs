@@ -124,11 +124,11 @@ namespace HuevitoRey
             {
                 // Set before running so Update does not start the self-test a second time.
                 _selfTestStarted = true;
-                string ready = RunSelfTestNow();
+                string failure = RunSelfTestNow();
                 if (_log != null)
                 {
-                    if (string.IsNullOrEmpty(ready)) { _log.LogInfo("SELFTEST PASS: diez modificadores ejecutados y restaurados en la copia aislada."); }
-                    else { _log.LogError("SELFTEST FAIL: " + ready); }
+                    if (string.IsNullOrEmpty(failure)) { _log.LogInfo("SELFTEST PASS: diez modificadores ejecutados y restaurados en la copia aislada."); }
+                    else { _log.LogError("SELFTEST FAIL: " + failure); }
                 }
             }
 
@@ -203,12 +203,12 @@ namespace HuevitoRey
         private IEnumerator RunSelfTest()
         {
             yield return new WaitForSeconds(1f);
-            string ready = RunSelfTestNow();
-            if (string.IsNullOrEmpty(ready))
+            string failure = RunSelfTestNow();
+            if (string.IsNullOrEmpty(failure))
             {
                 if (_log != null) { _log.LogInfo("SELFTEST PASS: diez modificadores ejecutados y restaurados en la copia aislada."); }
             }
-            else if (_log != null) { _log.LogError("SELFTEST FAIL: " + ready); }
+            else if (_log != null) { _log.LogError("SELFTEST FAIL: " + failure); }
         }
 
         private string RunSelfTestNow()
