@@ -338,7 +338,7 @@ namespace HuevitoRey
                 GUILayout.Label("Ahora: " + DescribeRound());
 
                 // Vote buttons appear only when both vote mode and the rule_vote modifier are on.
-                if (_config.VoteMode && _config.Has("rule_vote"))
+                if (_config.VoteMode && _config.Has(ModifierCatalog.RuleVote))
                 {
                     GUILayout.Space(6f);
                     GUILayout.Label("Vota la regla del siguiente round:");
@@ -625,7 +625,7 @@ namespace HuevitoRey
         private IEnumerator OnRoundEnd(IGameModeHandler handler)
         {
             _roundActive = false;
-            if (_config != null && _config.Has("absurd_awards"))
+            if (_config != null && _config.Has(ModifierCatalog.AbsurdAwards))
             {
                 _lastAward = BuildAward();
                 ShowBanner(_lastAward, 8f);
@@ -652,13 +652,13 @@ namespace HuevitoRey
 
             // Draws come in a fixed order: event, vote fallback, punishment, rivals, breakable.
             // Adding a draw or reordering these steps shifts every later result for the same seed.
-            if (_config.Has("random_events"))
+            if (_config.Has(ModifierCatalog.RandomEvents))
             {
                 string[] events = { "low_gravity", "moon_jump", "giant_players", "tiny_players", "egg_storm" };
                 next.EventId = events[random.Next(events.Length)];
             }
 
-            if (_config.Has("rule_vote"))
+            if (_config.Has(ModifierCatalog.RuleVote))
             {
                 string[] rules = { "heavy_gravity", "tiny_heroes", "giant_heroes", "no_egg_escape" };
                 next.RuleId = WinnerVote(rules);
@@ -671,12 +671,12 @@ namespace HuevitoRey
             }
 
             List<Player> players = CurrentPlayers();
-            if (_config.Has("punishment_roulette") && players.Count > 0)
+            if (_config.Has(ModifierCatalog.PunishmentRoulette) && players.Count > 0)
             {
                 next.PunishmentTarget = players[random.Next(players.Count)].playerID;
             }
 
-            if (_config.Has("rivalries") && players.Count > 1)
+            if (_config.Has(ModifierCatalog.Rivalries) && players.Count > 1)
             {
                 // The second index is drawn from Count - 1 slots and moved past the first, so the
                 // two rivals are always different players. Example: 3 players with first = 1; a
@@ -764,28 +764,28 @@ namespace HuevitoRey
 
             ApplyRule(_roundState.RuleId);
 
-            if (_config != null && _config.Has("champion_target"))
+            if (_config != null && _config.Has(ModifierCatalog.ChampionTarget))
             {
                 ApplyChampionTarget(_roundState.Champion);
             }
 
-            if (_config != null && _config.Has("rivalries"))
+            if (_config != null && _config.Has(ModifierCatalog.Rivalries))
             {
                 ApplyRivalry(_roundState.RivalA, _roundState.RivalB);
             }
 
-            if (_config != null && _config.Has("punishment_roulette"))
+            if (_config != null && _config.Has(ModifierCatalog.PunishmentRoulette))
             {
                 ApplyPunishment(_roundState.PunishmentTarget);
             }
 
-            if (_config != null && _config.Has("destructible_objects"))
+            if (_config != null && _config.Has(ModifierCatalog.DestructibleObjects))
             {
                 ApplyBreakable(_roundState.BreakableIndex);
             }
 
-            if (_config != null && _config.Has("moving_platforms")) { CachePlatforms(); }
-            if (_config != null && _config.Has("unstable_portals")) { CachePortals(); }
+            if (_config != null && _config.Has(ModifierCatalog.MovingPlatforms)) { CachePlatforms(); }
+            if (_config != null && _config.Has(ModifierCatalog.UnstablePortals)) { CachePortals(); }
             ShowBanner("Round " + _roundState.RoundNumber + ": " + DescribeRound(), 8f);
         }
 
@@ -960,7 +960,7 @@ namespace HuevitoRey
             }
             // The kit is only built when at least one map modifier is active. It is built once and
             // reused until DestroyCompatibleAnchors.
-            if (!_config.Has("moving_platforms") && !_config.Has("destructible_objects") && !_config.Has("unstable_portals"))
+            if (!_config.Has(ModifierCatalog.MovingPlatforms) && !_config.Has(ModifierCatalog.DestructibleObjects) && !_config.Has(ModifierCatalog.UnstablePortals))
             {
                 return;
             }
@@ -978,15 +978,15 @@ namespace HuevitoRey
             // centre, the breakable 1.75 above, and portals ±6.75 out. Without a camera, size is 4
             // and portals sit at ±5.4.
             float halfWidth = Mathf.Max(3.2f, size * 1.35f);
-            if (_config.Has("moving_platforms"))
+            if (_config.Has(ModifierCatalog.MovingPlatforms))
             {
                 CreateAnchor("HuevitoPlatform_Compat", center + new Vector3(0f, -size * 0.58f, 0f), new Vector2(2.2f, 0.25f), new Color(0.25f, 0.9f, 1f, 1f), false);
             }
-            if (_config.Has("destructible_objects"))
+            if (_config.Has(ModifierCatalog.DestructibleObjects))
             {
                 CreateAnchor("HuevitoBreakable_Compat", center + new Vector3(0f, size * 0.35f, 0f), new Vector2(0.7f, 0.7f), new Color(1f, 0.55f, 0.15f, 1f), false);
             }
-            if (_config.Has("unstable_portals"))
+            if (_config.Has(ModifierCatalog.UnstablePortals))
             {
                 CreateAnchor("HuevitoPortal_A_Compat", center + new Vector3(-halfWidth, 0f, 0f), new Vector2(0.85f, 1.8f), new Color(0.85f, 0.2f, 1f, 0.65f), true);
                 CreateAnchor("HuevitoPortal_B_Compat", center + new Vector3(halfWidth, 0f, 0f), new Vector2(0.85f, 1.8f), new Color(0.15f, 0.9f, 1f, 0.65f), true);
@@ -994,9 +994,9 @@ namespace HuevitoRey
             ShowBanner("Kit de arena Huevito creado: sus objetos son propios y no modifican colliders externos.", 5f);
             // The new anchors are cached right away so the caches include them before the next
             // round state is applied.
-            if (_config.Has("moving_platforms")) { CachePlatforms(); }
-            if (_config.Has("destructible_objects")) { CacheBreakables(); }
-            if (_config.Has("unstable_portals")) { CachePortals(); }
+            if (_config.Has(ModifierCatalog.MovingPlatforms)) { CachePlatforms(); }
+            if (_config.Has(ModifierCatalog.DestructibleObjects)) { CacheBreakables(); }
+            if (_config.Has(ModifierCatalog.UnstablePortals)) { CachePortals(); }
         }
 
         private GameObject CreateAnchor(string name, Vector3 position, Vector2 size, Color color, bool trigger)
@@ -1050,7 +1050,7 @@ namespace HuevitoRey
 
         private void UpdateMovingPlatforms()
         {
-            if (_config == null || !_config.Has("moving_platforms")) { return; }
+            if (_config == null || !_config.Has(ModifierCatalog.MovingPlatforms)) { return; }
             for (int i = 0; i < _platforms.Count; i++)
             {
                 GameObject platform = _platforms[i];
@@ -1083,7 +1083,7 @@ namespace HuevitoRey
 
         private void UpdatePortals()
         {
-            if (_config == null || !_config.Has("unstable_portals") || _portalsA.Count == 0 || _portalsB.Count == 0) { return; }
+            if (_config == null || !_config.Has(ModifierCatalog.UnstablePortals) || _portalsA.Count == 0 || _portalsB.Count == 0) { return; }
             List<Player> players = CurrentPlayers();
             for (int i = 0; i < players.Count; i++)
             {
@@ -1118,7 +1118,7 @@ namespace HuevitoRey
 
         private void UpdateShrinkingArena()
         {
-            if (_config == null || !_config.Has("shrinking_arena") || Camera.main == null) { return; }
+            if (_config == null || !_config.Has(ModifierCatalog.ShrinkingArena) || Camera.main == null) { return; }
             // The base size is captured once per round. ResetRoundVisuals restores it and clears
             // the flag so the next round captures again.
             if (!_baseCameraCaptured) { _baseCameraSize = Camera.main.orthographicSize; _baseCameraCaptured = true; }
@@ -1156,7 +1156,7 @@ namespace HuevitoRey
 
         private int ChooseBreakableIndex(System.Random random)
         {
-            if (_config == null || !_config.Has("destructible_objects")) { return -1; }
+            if (_config == null || !_config.Has(ModifierCatalog.DestructibleObjects)) { return -1; }
             CacheBreakables();
             // -1 means no breakable this round. A draw is consumed only when at least one
             // breakable exists.
