@@ -116,7 +116,7 @@ namespace HuevitoRey
             _draftVoteMode = _defaultVoteMode.Value;
             _baseGravity = Physics2D.gravity;
             _selfTestRequested = _debugSelfTest.Value ||
-                                 File.Exists(Path.Combine(BepInEx.Paths.ConfigPath, "huevito-self-test.flag")) ||
+                                 File.Exists(Path.Combine(Paths.ConfigPath, "huevito-self-test.flag")) ||
                                  Array.Exists(Environment.GetCommandLineArgs(), delegate (string value) { return string.Equals(value, "-huevito-self-test", StringComparison.OrdinalIgnoreCase); });
             if (_selfTestRequested && _log != null) { _log.LogInfo("SELFTEST requested."); }
             PatchExternalCompatibility();

@@ -6,7 +6,7 @@ namespace HuevitoRey
 {
     public sealed class HuevitoReyCard : CustomEffectCard<HuevitoReyEffect>
     {
-        public override CustomEffectCard<HuevitoReyEffect>.CardDetails Details => new CustomEffectCard<HuevitoReyEffect>.CardDetails
+        public override CardDetails Details => new CardDetails
         {
             Title = "Huevito rey",
             Description = "Tus disparos son huevos enormes. Si te pega, te manda al lobby de la gallina. Explota en yema!",
